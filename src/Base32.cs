@@ -1,0 +1,50 @@
+using System;
+
+namespace OTPTool
+{
+    /// <summary>
+    /// Base32 in the RFC 4648 alphabet, as otpauth URLs carry their secrets. Letters may be upper
+    /// or lower case and the '=' padding may be left out.
+    /// </summary>
+    class Base32
+    {
+        private const string ALPHABET = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
+
+        public static bool IsBase32String(string s)
+        {
+            foreach (char c in Unpadded(s))
+            {
+                if (ALPHABET.IndexOf(c) == -1)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public static byte[] FromBase32String(string s)
+        {
+            string data = Unpadded(s);
+            byte[] result = new byte[data.Length * 5 / 8];
+            int buffer = 0;
+            int bits = 0;
+            int index = 0;
+            foreach (char c in data)
+            {
+                buffer = (buffer << 5) | ALPHABET.IndexOf(c);
+                bits += 5;
+                if (bits >= 8)
+                {
+                    bits -= 8;
+                    result[index++] = (byte)(buffer >> bits);
+                }
+            }
+            return result;
+        }
+
+        private static string Unpadded(string s)
+        {
+            return s.TrimEnd('=').ToUpperInvariant();
+        }
+    }
+}
