@@ -6,7 +6,7 @@ export MONO_IOMAP := all
 STUBS = stubs/libOTPTool1.so stubs/libOTPTool2.so stubs/libwinscard.so
 
 test: $(STUBS)
-	xvfb-run -a dotnet test tests
+	xvfb-run -a -s "-screen 0 1024x768x24" dotnet test tests
 
 run: $(STUBS)
 	dotnet build src

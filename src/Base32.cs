@@ -1,10 +1,11 @@
 using System;
+using System.Text;
 
 namespace OTPTool
 {
     /// <summary>
     /// Base32 in the RFC 4648 alphabet, as otpauth URLs carry their secrets. Letters may be upper
-    /// or lower case and the '=' padding may be left out.
+    /// or lower case and the '=' padding may be left out; ToBase32String pads.
     /// </summary>
     class Base32
     {
@@ -40,6 +41,32 @@ namespace OTPTool
                 }
             }
             return result;
+        }
+
+        public static string ToBase32String(byte[] bytes)
+        {
+            StringBuilder sb = new StringBuilder();
+            int buffer = 0;
+            int bits = 0;
+            foreach (byte b in bytes)
+            {
+                buffer = (buffer << 8) | b;
+                bits += 8;
+                while (bits >= 5)
+                {
+                    bits -= 5;
+                    sb.Append(ALPHABET[(buffer >> bits) & 31]);
+                }
+            }
+            if (bits > 0)
+            {
+                sb.Append(ALPHABET[(buffer << (5 - bits)) & 31]);
+            }
+            while (sb.Length % 8 != 0)
+            {
+                sb.Append('=');
+            }
+            return sb.ToString();
         }
 
         private static string Unpadded(string s)

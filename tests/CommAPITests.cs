@@ -15,10 +15,10 @@ namespace OTPTool.Tests
     public class CommAPITests : IDisposable
     {
         [DllImport("libc")]
-        static extern int setenv(string name, string value, int overwrite);
+        internal static extern int setenv(string name, string value, int overwrite);
 
         [DllImport("libc")]
-        static extern int unsetenv(string name);
+        internal static extern int unsetenv(string name);
 
         public CommAPITests()
         {

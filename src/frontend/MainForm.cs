@@ -1,15 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Security.Cryptography;
 using System.Windows.Forms;
+
+using ZXing;
 
 namespace OTPTool.frontend
 {
     /// <summary>
-    /// The main window: the token type, the reader it is on and what the token reports.
+    /// The main window: the token type, the reader it is on, what the token reports, and
+    /// programming it.
     /// </summary>
     class MainForm : Form
     {
+        private const int NTP_TIMEOUT_MILLIS = 3000;
+        private const int SEED_LENGTH = 20;
+
         private ComboBox tokenTypeBox;
         private ComboBox readerBox;
         private Label statusLabel;
@@ -36,6 +43,7 @@ namespace OTPTool.frontend
             AddButton("Refresh", 310, 49, delegate { RefreshReaders(); });
 
             AddButton("Read token", 12, 90, ReadButton_Click);
+            AddButton("Program token", 122, 90, ProgramButton_Click);
             AddButton("Settings...", 310, 90, SettingsButton_Click);
 
             statusLabel = new Label();
@@ -148,6 +156,122 @@ namespace OTPTool.frontend
             catch (Exception ex)
             {
                 ShowError(ex.Message);
+            }
+        }
+
+        private void ProgramButton_Click(object sender, EventArgs e)
+        {
+            statusLabel.Text = "";
+            try
+            {
+                statusLabel.Text = ProgramToken(commAPI, (string)readerBox.SelectedItem);
+            }
+            catch (Exception ex)
+            {
+                ShowError(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Programs the token on the reader: in auto mode with a new seed, which is then recorded
+        /// in the seeds file, else with the seed of the QR code on the screen. Returns what the
+        /// window shows.
+        /// </summary>
+        internal string ProgramToken(ICommAPI api, string reader)
+        {
+            string status = "";
+            DateTime time;
+            try
+            {
+                time = Util.GetNTPTime(NTP_TIMEOUT_MILLIS);
+            }
+            catch (Exception)
+            {
+                time = DateTime.UtcNow;
+                status = "Network time unavailable: the computer's clock (UTC) was used.\n";
+            }
+
+            SettingsFile settings = SettingsFile.GetInstance();
+            if (settings.SeedsMode != SettingsFile.SEEDS_MODE_AUTO)
+            {
+                OTPSettings otp = OTPSettings.FromOTPAuthURL(ReadQRCode());
+                return status + "Token " + BurnSeed(api, reader, otp.seed, otp.timestep, otp.algorithm, time) + " programmed.";
+            }
+
+            byte[] seed = new byte[SEED_LENGTH];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(seed);
+            }
+            int timestep = settings.Timestep;
+            Algorithm algorithm = settings.HashFunction == SettingsFile.HASH_FUNCTION_SHA256 ? Algorithm.TOTP_SHA_256 : Algorithm.TOTP_SHA_1;
+            string serial = BurnSeed(api, reader, seed, timestep, algorithm, time);
+            RecordSeed(settings, serial, seed, timestep, algorithm);
+            return status + "Token " + serial + " programmed; its seed is recorded in " + settings.OutputFilename + ".";
+        }
+
+        private static string BurnSeed(ICommAPI api, string reader, byte[] seed, int timestep, Algorithm algorithm, DateTime time)
+        {
+            if (Array.IndexOf(api.SupportedAlgorithms(), algorithm) == -1)
+            {
+                throw new Exception(algorithm.GetFriendlyString() + " is not supported by this token type.");
+            }
+            string serial = "";
+            api.BurnSeed(reader, Util.ByteArrayToHexString(seed), (uint)timestep, 6, algorithm, time, ref serial);
+            return serial;
+        }
+
+        /// <summary>
+        /// Records the seed under the serial in the seeds file, updating the serial's record where
+        /// the file has one already.
+        /// </summary>
+        private static void RecordSeed(SettingsFile settings, string serial, byte[] seed, int timestep, Algorithm algorithm)
+        {
+            string filename = settings.OutputFilename;
+            if (settings.OutputFormat == SettingsFile.SEEDS_FORMAT_PSKC)
+            {
+                if (PSKC.GetExistingTokenSerialNumbers(filename).Contains(serial))
+                {
+                    PSKC.UpdateToken(filename, serial, seed, timestep);
+                }
+                else
+                {
+                    PSKC.AddToken(filename, serial, seed, timestep, algorithm);
+                }
+                return;
+            }
+
+            string text = settings.OutputFormat == SettingsFile.SEEDS_FORMAT_BASE32 ? Base32.ToBase32String(seed) : Util.ByteArrayToHexString(seed);
+            if (TextFile.GetExistingTokenSerialNumbers(filename).Contains(serial))
+            {
+                TextFile.UpdateToken(filename, serial, text);
+            }
+            else
+            {
+                TextFile.AddToken(filename, serial, text);
+            }
+        }
+
+        /// <summary>
+        /// Captures the primary screen and decodes the QR code on it.
+        /// </summary>
+        private static string ReadQRCode()
+        {
+            Rectangle bounds = Screen.PrimaryScreen.Bounds;
+            using (Bitmap screen = new Bitmap(bounds.Width, bounds.Height))
+            {
+                using (Graphics g = Graphics.FromImage(screen))
+                {
+                    g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+                }
+                BarcodeReader barcodeReader = new BarcodeReader();
+                barcodeReader.Options.PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.QR_CODE };
+                Result result = barcodeReader.Decode(screen);
+                if (result == null)
+                {
+                    throw new Exception("No QR code was found on the screen.");
+                }
+                return result.Text;
             }
         }
 
