@@ -74,8 +74,8 @@ namespace OTPTool.Tests
             {
                 string output = StubOutput(() => Assert.EndsWith("Token 1000000001 programmed; its seed is recorded in " + filename + ".", form.ProgramToken(new CommAPI_1(), READER)));
                 string first = File.ReadAllText(filename);
-                string seed = output.Substring(output.IndexOf("seed=") + 5, 40);
-                Assert.Contains(format == SettingsFile.SEEDS_FORMAT_PSKC ? Convert.ToBase64String(Util.HexStringToByteArray(seed)) : Base32.ToBase32String(Util.HexStringToByteArray(seed)), first);
+                byte[] seed = Util.HexStringToByteArray(output.Substring(output.IndexOf("seed=") + 5, 40));
+                Assert.Contains(format == SettingsFile.SEEDS_FORMAT_PSKC ? Convert.ToBase64String(seed) : Base32.ToBase32String(seed), first);
                 Assert.Contains("period=60", output);
 
                 CommAPITests.setenv("STUB_SERIAL", "1000000002", 1);
