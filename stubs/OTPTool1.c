@@ -50,13 +50,23 @@ int readTokenSN(const char *device, unsigned char *strial)
     return NFCOTPCOMM_SUCC;
 }
 
-int WriteSeedAndTime(const char *reader, const char *seed, unsigned int nPeriod, unsigned int nOtpLen,
-                     unsigned char rnd, int currentTime, unsigned char rtcType, unsigned int nInterval)
+/* A write needs a token on the reader and a seed of hex digits. */
+static int check_write(const char *reader, const char *seed)
 {
     if (stub_token(reader) == NULL)
         return NFCOTPCOMM_ERR_SDCONNECT;
     if (!stub_is_hex(seed))
         return NFCOTPCOMM_ERR_HEXTOBYTES;
+    return NFCOTPCOMM_SUCC;
+}
+
+int WriteSeedAndTime(const char *reader, const char *seed, unsigned int nPeriod, unsigned int nOtpLen,
+                     unsigned char rnd, int currentTime, unsigned char rtcType, unsigned int nInterval)
+{
+    int e = check_write(reader, seed);
+
+    if (e != NFCOTPCOMM_SUCC)
+        return e;
     fprintf(stderr, "OTPTool1 WriteSeedAndTime: reader=%s seed=%s period=%u otplen=%u rnd=%u time=%d rtcType=%u interval=%u algorithm=SHA1\n",
             reader, seed, nPeriod, nOtpLen, rnd, currentTime, rtcType, nInterval);
     return NFCOTPCOMM_SUCC;
@@ -64,10 +74,10 @@ int WriteSeedAndTime(const char *reader, const char *seed, unsigned int nPeriod,
 
 int burnSeed(const char *reader, const char *seed, unsigned int nPeriod, unsigned int nOtpLen, unsigned char rnd)
 {
-    if (stub_token(reader) == NULL)
-        return NFCOTPCOMM_ERR_SDCONNECT;
-    if (!stub_is_hex(seed))
-        return NFCOTPCOMM_ERR_HEXTOBYTES;
+    int e = check_write(reader, seed);
+
+    if (e != NFCOTPCOMM_SUCC)
+        return e;
     fprintf(stderr, "OTPTool1 burnSeed: reader=%s seed=%s period=%u otplen=%u rnd=%u algorithm=SHA1\n",
             reader, seed, nPeriod, nOtpLen, rnd);
     return NFCOTPCOMM_SUCC;
