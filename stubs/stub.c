@@ -14,9 +14,14 @@ static const char *env_or(const char *name, const char *fallback)
     return value ? value : fallback;
 }
 
+static const char *reader_list(void)
+{
+    return env_or("STUB_READERS", "Stub Reader 0");
+}
+
 int stub_readers(char *buf, int size)
 {
-    const char *list = env_or("STUB_READERS", "Stub Reader 0");
+    const char *list = reader_list();
     int len = (int)strlen(list);
     int i;
 
@@ -34,7 +39,7 @@ int stub_readers(char *buf, int size)
 
 const char *stub_token(const char *reader)
 {
-    const char *list = env_or("STUB_READERS", "Stub Reader 0");
+    const char *list = reader_list();
     const char *serial = env_or("STUB_SERIAL", "1000000001");
     size_t n;
 
