@@ -11,26 +11,28 @@ namespace OTPTool
         {
             if (File.Exists(filename))
             {
-                FileStream fs = File.Open(filename, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-                byte[] buff = new byte[1024];
-                fs.Read(buff, 0, buff.Length);
-                string header = Encoding.ASCII.GetString(buff);
-                if (!header.Contains(PREAMBLE))
+                using (FileStream fs = File.Open(filename, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
                 {
-                    // Overwrite with empty file since we don't know what the content is
-                    fs.Position = 0;
-                    buff = Encoding.ASCII.GetBytes(PREAMBLE + "</KeyContainer>");
-                    fs.Write(buff, 0, buff.Length);
-                    fs.SetLength(fs.Position);
+                    byte[] buff = new byte[1024];
+                    fs.Read(buff, 0, buff.Length);
+                    string header = Encoding.ASCII.GetString(buff);
+                    if (!header.Contains(PREAMBLE))
+                    {
+                        // Overwrite with empty file since we don't know what the content is
+                        fs.Position = 0;
+                        buff = Encoding.ASCII.GetBytes(PREAMBLE + "</KeyContainer>");
+                        fs.Write(buff, 0, buff.Length);
+                        fs.SetLength(fs.Position);
+                    }
                 }
-                fs.Close();
             }
             else
             {
                 // Create new PSKC file
-                StreamWriter sw = File.AppendText(filename);
-                sw.WriteLine(PREAMBLE + POSTAMBLE);
-                sw.Close();
+                using (StreamWriter sw = File.AppendText(filename))
+                {
+                    sw.WriteLine(PREAMBLE + POSTAMBLE);
+                }
             }
         }
 

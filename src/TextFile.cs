@@ -31,9 +31,10 @@ namespace OTPTool
 
         public static void AddToken(string filename, String serialNumber, String seed)
         {
-            StreamWriter sw = File.AppendText(filename);
-            sw.WriteLine(serialNumber + " " + seed);
-            sw.Close();
+            using (StreamWriter sw = File.AppendText(filename))
+            {
+                sw.WriteLine(serialNumber + " " + seed);
+            }
         }
 
         public static void UpdateToken(string filename, String serialNumber, String seed)

@@ -75,15 +75,13 @@ namespace OTPTool
 
             var addresses = GetHostEntry("time.windows.com").AddressList;
             var ipEndPoint = new IPEndPoint(addresses[0], 123);
-            var socket = new Socket(InterNetwork, SocketType.Dgram, Udp);
-
-            socket.ReceiveTimeout = timeoutMillis;
-            socket.Connect(ipEndPoint);
-            socket.Send(ntpData);
-            socket.Receive(ntpData);
-
-            // close before using it
-            socket.Close();
+            using (var socket = new Socket(InterNetwork, SocketType.Dgram, Udp))
+            {
+                socket.ReceiveTimeout = timeoutMillis;
+                socket.Connect(ipEndPoint);
+                socket.Send(ntpData);
+                socket.Receive(ntpData);
+            }
 
             ulong intPart = (ulong)ntpData[40] << 24 | (ulong)ntpData[41] << 16 | (ulong)ntpData[42] << 8 | (ulong)ntpData[43];
             ulong fractPart = (ulong)ntpData[44] << 24 | (ulong)ntpData[45] << 16 | (ulong)ntpData[46] << 8 | ntpData[47];
