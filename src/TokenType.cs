@@ -1,14 +1,3 @@
-using System.Drawing.Printing;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-
-
-using ZXing;
-
-using OTPTool.frontend;
-
 namespace OTPTool
 {
     /// <summary>
