@@ -3,13 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
-using static System.Net.IPAddress;
-using static System.Net.IPEndPoint;
-using static System.Net.Dns;
-using static System.Net.Sockets.Socket;
-using static System.Net.Sockets.AddressFamily;
-using static System.Net.Sockets.ProtocolType;
-
 namespace OTPTool
 {
     enum Algorithm
@@ -64,7 +57,7 @@ namespace OTPTool
 
         private static int HexVal(char hex)
         {
-            int val = (int)hex;
+            int val = hex;
             return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
         }
 
@@ -73,9 +66,9 @@ namespace OTPTool
             var ntpData = new byte[48];
             ntpData[0] = 0x1B;
 
-            var addresses = GetHostEntry("time.windows.com").AddressList;
+            var addresses = Dns.GetHostEntry("time.windows.com").AddressList;
             var ipEndPoint = new IPEndPoint(addresses[0], 123);
-            using (var socket = new Socket(InterNetwork, SocketType.Dgram, Udp))
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 socket.ReceiveTimeout = timeoutMillis;
                 socket.Connect(ipEndPoint);
@@ -90,9 +83,7 @@ namespace OTPTool
                                 + (fractPart * 1000) / 0x100000000L;
 
             // UTC time
-            var networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds((double)milliseconds);
-
-            return networkDateTime;
+            return new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds);
         }
     }
 }
