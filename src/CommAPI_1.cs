@@ -163,9 +163,7 @@ namespace OTPTool
             int ret = 0;
             byte rtcType = (byte)tokenInfo["rtcType"];
             byte rnd = (byte)tokenInfo["rnd"];
-            // The cast through uint keeps the bit pattern when a time value above int.MaxValue is
-            // narrowed to the native int parameter.
-            int unixTime = (int)(uint)Util.DateTimeToUnixTime(time);
+            int unixTime = (int)Util.DateTimeToUnixTime(time);
 
             // The timestep is passed both as the period and as the interval argument.
             ret = WriteSeedAndTime(reader, hexSeed, timestep, 6, rnd, unixTime, rtcType, timestep);
