@@ -37,7 +37,7 @@ namespace OTPTool
         static extern int ListDevices([MarshalAs(UnmanagedType.LPArray)] byte[] readers, int bufSize);
 
         [DllImport(DLLName, CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-        static extern int readTokenInfo(string reader, ref byte rnd, ref byte alg, ref int nInterval, ref byte rtcType, ref byte versions, ref byte smallVer);
+        static extern int readTokenInfo(string reader, ref byte rnd, ref byte alg, ref int nInterval, ref byte rtcType, ref byte versionMajor, ref byte versionMinor);
 
         [DllImport(DLLName, CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         static extern int burnSeed(string reader, string seed, uint nPeriod, uint nOtpLen, byte rnd);
@@ -46,7 +46,7 @@ namespace OTPTool
         static extern int WriteSeedAndTime(string reader, string seed, uint nPeriod, uint nOtpLen, byte rnd, int currentTime, byte rtcType, uint nInterval);
 
         [DllImport(DLLName, CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-        static extern int readTokenSN(string device, [MarshalAs(UnmanagedType.LPArray)] byte[] strial);
+        static extern int readTokenSN(string device, [MarshalAs(UnmanagedType.LPArray)] byte[] serial);
 
         /// <summary>
         /// Maps the algorithm byte the token reports to the Algorithm enum. Any byte other than 0,

@@ -26,7 +26,7 @@ int ListDevices(unsigned char *readers, int bufSize)
 }
 
 int readTokenInfo(const char *reader, unsigned char *rnd, unsigned char *alg, int *nInterval,
-                  unsigned char *rtcType, unsigned char *versions, unsigned char *smallVer)
+                  unsigned char *rtcType, unsigned char *versionMajor, unsigned char *versionMinor)
 {
     if (stub_token(reader) == NULL)
         return NFCOTPCOMM_ERR_SDCONNECT;
@@ -34,19 +34,19 @@ int readTokenInfo(const char *reader, unsigned char *rnd, unsigned char *alg, in
     *alg = 0;
     *nInterval = STUB_INTERVAL;
     *rtcType = STUB_RTC_TYPE;
-    *versions = 2;
-    *smallVer = 1;
+    *versionMajor = 2;
+    *versionMinor = 1;
     return NFCOTPCOMM_SUCC;
 }
 
-int readTokenSN(const char *device, unsigned char *strial)
+int readTokenSN(const char *device, unsigned char *serial)
 {
-    const char *serial = stub_token(device);
+    const char *token = stub_token(device);
 
-    if (serial == NULL)
+    if (token == NULL)
         return NFCOTPCOMM_ERR_SDCONNECT;
     /* the caller's buffer holds 30 bytes */
-    strncpy((char *)strial, serial, 29);
+    strncpy((char *)serial, token, 29);
     return NFCOTPCOMM_SUCC;
 }
 
