@@ -20,7 +20,7 @@ namespace OTPTool
                     {
                         // Overwrite with empty file since we don't know what the content is
                         fs.Position = 0;
-                        buff = Encoding.ASCII.GetBytes(PREAMBLE + "</KeyContainer>");
+                        buff = Encoding.ASCII.GetBytes(PREAMBLE + POSTAMBLE);
                         fs.Write(buff, 0, buff.Length);
                         fs.SetLength(fs.Position);
                     }
